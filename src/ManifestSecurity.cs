@@ -462,7 +462,7 @@ KfA9yLKzz8L3wWFfq3OTbyeMIq4RS5heBOIaXnuc4BHlAgMBAAE=
                 .Append('\n');
         }
 
-        private static string NormalizeManifestPathForSigning(string? path)
+        internal static string NormalizeManifestPathForSigning(string? path)
         {
             // Backslashes are converted before trimming, so leading separators of either kind are
             // stripped. For example, " \\data\\a.pak" becomes "data/a.pak".

@@ -10,5 +10,5 @@ namespace PrireNex
         int VerifiedFileCount,
         int RemovedFileCount,
         long DownloadBytes,
-        bool WasAlreadyCurrent);
+        bool UpToDate);
 }
