@@ -455,10 +455,10 @@ KfA9yLKzz8L3wWFfq3OTbyeMIq4RS5heBOIaXnuc4BHlAgMBAAE=
                 .Append(type)
                 .Append('\n')
                 .Append("version:")
-                .Append((version ?? string.Empty).Trim())
+                .Append(RequireOptionalSingleLine(version, type + " manifest version"))
                 .Append('\n')
                 .Append("baseUrl:")
-                .Append((baseUrl ?? string.Empty).Trim())
+                .Append(RequireOptionalSingleLine(baseUrl, type + " manifest baseUrl"))
                 .Append('\n');
         }
 

@@ -58,7 +58,7 @@ internal sealed class MigrationService
                 migrationFull,
                 progress,
                 cancellationToken,
-                verifyExistingFiles: false);
+                verifyExistingFiles: forceVerifyAll);
             downloadBytes = plan.DownloadBytes;
             if (plan.NeedsUpdateCount > 0)
             {

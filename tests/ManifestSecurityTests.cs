@@ -67,6 +67,7 @@ public class ManifestSecurityTests
         AssertRefused("may not contain '..'", () => ManifestSecurity.BuildBundleManifestPayload(new BundleManifest { Bundles = { new PatchManifestFile { Path = "data/../../x" } } }));
         AssertRefused("empty path", () => ManifestSecurity.BuildMigrationManifestPayload(Migration(manifest => manifest.Migrations[0].Remove.Add(" / "))));
         AssertRefused("CR or LF", () => ManifestSecurity.BuildMigrationManifestPayload(Migration(manifest => manifest.Version = "1\nlatestSequence:9")));
+        AssertRefused("CR or LF", () => ManifestSecurity.BuildPatchManifestPayload(new PatchManifest { Version = "1", BaseUrl = BaseUrl + "\nfile:x.pak\t1\tab" }));
         AssertRefused("CR or LF", () => ManifestSecurity.BuildUpdaterReleaseManifestPayload(Release(release => release.Version = "1.0\r")));
         AssertRefused("latestSequence must be greater than zero", () => ManifestSecurity.BuildMigrationManifestPayload(Migration(manifest => manifest.LatestSequence = 0)));
         AssertRefused("Migration sequence must be greater than zero", () => ManifestSecurity.BuildMigrationManifestPayload(Migration(manifest => manifest.Migrations[0].Sequence = 0)));
