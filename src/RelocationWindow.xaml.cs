@@ -155,7 +155,7 @@ public partial class RelocationWindow
                 // The launcher is copied after the game files, so a cancel or failure during the
                 // copy never leaves a relocated launcher recorded.
                 Directory.CreateDirectory(plan.InstallRootDirectory);
-                var destinationLauncher = Path.Combine(plan.InstallRootDirectory, "BrivoLor.exe");
+                var destinationLauncher = Path.Combine(plan.InstallRootDirectory, SelfRenameService.TargetExecutableName);
                 File.Copy(_newLauncherSourcePath, destinationLauncher, overwrite: true);
                 RelocatedExePath = destinationLauncher;
 
@@ -255,7 +255,7 @@ public partial class RelocationWindow
                 // The trailing separator stops a sibling folder from matching: source "C:\Game"
                 // becomes "C:\Game\", so "C:\Games\l2.exe" is not treated as inside it.
                 var normalizedSource = Path.GetFullPath(plan.SourceDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                var normalizedGame = Path.GetFullPath(existing!);
+                var normalizedGame = Path.GetFullPath(existing);
                 if (normalizedGame.StartsWith(normalizedSource, StringComparison.OrdinalIgnoreCase))
                 {
                     // Re-roots the stored game path under the target: source "C:\Game\" with game
